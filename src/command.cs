@@ -361,7 +361,7 @@ namespace OpenSerial
                     break;
                 case 1:
                     read_BT_config();
-                    if (BT_config[2].Substring(7) == "0")
+                    if (BT_config[2].Substring(7) == "1")
                     {
                         serialport.Open();
 
