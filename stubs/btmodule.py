@@ -59,7 +59,7 @@ class Module:
             if self.remote_name(arg) is None:
                 return ["FAIL"]
             if word == "AT+LINK":
-                self.state, self.connected = "CONNECTED", arg
+                self.state = "CONNECTED"
             return ["OK"]
         return ["ERROR"]
 
