@@ -23,7 +23,7 @@ class Module:
         self.pin = args.pin or ("1234" if hc05 else "000000")
         self.addr = args.addr or ("98d3:31:fd1234" if hc05 else "A81B6AAE5221")
         self.nearby = [tuple(d.split("=", 1)) for d in args.nearby.split(",")] if args.nearby else []
-        self.state, self.connected = "INITIALIZED", None
+        self.state = "INITIALIZED"
 
     def remote_name(self, addr):
         key = addr.replace(",", ":").lower()
@@ -76,15 +76,11 @@ class Module:
         if word == "AT+ADDR?":
             return ["OK+ADDR:" + self.addr]
         if word == "AT+RESET":
-            self.connected = None
             return ["OK+RESET"]
         if word == "AT+DISC?":
             return ["OK+DISCS"] + [a + "\r\n" for a, _ in self.nearby]
         if word.startswith("AT+CON"):
-            if self.remote_name(cmd[6:]) is None:
-                return ["OK+CONNF"]
-            self.connected = cmd[6:]
-            return ["OK+CONNA"]
+            return ["OK+CONNF" if self.remote_name(cmd[6:]) is None else "OK+CONNA"]
         for prefix, field in HM_SETS:
             if word.startswith(prefix) and len(cmd) > len(prefix):
                 value = cmd[len(prefix):]
