@@ -215,11 +215,11 @@ namespace OpenSerial
             switch (device)
             {
                 case 0:
-                    User_config[0] = BT_config[0].Substring(6);
-                    User_config[1] = BT_config[1].Substring(6);
-                    User_config[2] = BT_config[2].Substring(6);
-                    User_config[3] = BT_config[3].Substring(6);
-                    User_config[4] = BT_config[4].Substring(6);
+                    User_config[0] = BT_config[0].Length < 6 ? "error" : BT_config[0].Substring(6);
+                    User_config[1] = BT_config[1].Length < 6 ? "error" : BT_config[1].Substring(6);
+                    User_config[2] = BT_config[2].Length < 6 ? "error" : BT_config[2].Substring(6);
+                    User_config[3] = BT_config[3].Length < 6 ? "error" : BT_config[3].Substring(6);
+                    User_config[4] = BT_config[4].Length < 6 ? "error" : BT_config[4].Substring(6);
 
                     User_config[0] = User_config[0].Replace("\r\nOK\r\n", "");
                     User_config[1] = User_config[1].Replace(",0,0\r\nOK\r\n", "");
@@ -229,13 +229,14 @@ namespace OpenSerial
                     User_config[4] = User_config[4].Replace(":", "");
                     break;
                 case 1:
-                    User_config[0] = BT_config[0].Substring(8);
-                    User_config[1] = BT_config[1].Substring(7);
-                    User_config[2] = BT_config[2].Substring(7);
-                    User_config[3] = BT_config[3].Substring(7);
-                    User_config[4] = BT_config[4].Substring(8);
+                    User_config[0] = BT_config[0].Length < 8 ? "error" : BT_config[0].Substring(8);
+                    User_config[1] = BT_config[1].Length < 7 ? "error" : BT_config[1].Substring(7);
+                    User_config[2] = BT_config[2].Length < 7 ? "error" : BT_config[2].Substring(7);
+                    User_config[3] = BT_config[3].Length < 7 ? "error" : BT_config[3].Substring(7);
+                    User_config[4] = BT_config[4].Length < 8 ? "error" : BT_config[4].Substring(8);
                    
-                    User_config[1] = HM_baud[Convert.ToInt32(User_config[1])];
+                    if (User_config[1] != "error")
+                        User_config[1] = HM_baud[Convert.ToInt32(User_config[1])];
                     break;
             }
             if (User_config[2] == "1")
@@ -350,6 +351,7 @@ namespace OpenSerial
                             }
                             else
                             {
+                                serialport.Close();
                                 MessageBox.Show("搜索失败");
                             }
                         }
@@ -361,7 +363,7 @@ namespace OpenSerial
                     break;
                 case 1:
                     read_BT_config();
-                    if (BT_config[2].Substring(7) == "1")
+                    if (BT_config[2].Length > 7 && BT_config[2].Substring(7) == "1")
                     {
                         serialport.Open();
 
@@ -409,7 +411,7 @@ namespace OpenSerial
             {
                 case 0:
                     serialport.Open();
-                    serialport.Write("AT");
+                    serialport.Write("AT\r\n");
                     Thread.Sleep(100);
                     serialport.Write(ATPAIR);
                     Thread.Sleep(100);

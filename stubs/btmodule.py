@@ -107,7 +107,7 @@ def serve(module, master):
             while b"\r\n" in pending:
                 cmd, pending = pending.split(b"\r\n", 1)
                 module.answer(master, cmd.decode("latin-1"))
-        elif pending:
+        elif pending and module.kind == "hm10":  # HC-05 commands end at "\r\n" only
             module.answer(master, pending.decode("latin-1"))
             pending = b""
 

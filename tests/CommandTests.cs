@@ -28,6 +28,8 @@ namespace OpenSerial.Tests
             using (var module = new StandIn("hc05 --name Car --role 1 --pin 5678 --addr 98d3:31:fd1234"))
                 Assert.Equal(new[] { "Car", "9600", "主机模式", "5678", "98d331fd1234" },
                     new command(module.Port, 0).Read_User_config());
+            using (var module = new StandIn("hc05 --baud 38400"))
+                Assert.Equal(Enumerable.Repeat("error", 5), new command(module.Port, 0).Read_User_config());
         }
 
         [Fact]
@@ -39,6 +41,8 @@ namespace OpenSerial.Tests
                 Assert.True(found.AutoBaud());
                 Assert.Equal(new[] { "Tag", "19200", "从机模式", "123456", "A81B6AAE5221" }, found.Read_User_config());
             }
+            using (var module = new StandIn("hm10 --baud 38400"))
+                Assert.Equal(Enumerable.Repeat("error", 5), new command(module.Port, 1).Read_User_config());
         }
 
         [Theory]
@@ -60,6 +64,7 @@ namespace OpenSerial.Tests
         [InlineData(0, "hc05 --nearby " + Hc05Nearby, "0", new string[0])]
         [InlineData(1, "hm10 --nearby " + Hm10Nearby, "1", new[] { "0017EA090909", "A4C138000001" })]
         [InlineData(1, "hm10 --nearby " + Hm10Nearby, "0", new string[0])]
+        [InlineData(1, "hm10 --baud 38400 --nearby " + Hm10Nearby, "1", new string[0])]
         public void SearchListsEachNearbyAddressOnceInMasterRoleOnly(int device, string arguments, string role, string[] found)
         {
             using (var module = new StandIn(arguments + " --role " + role))
@@ -70,7 +75,22 @@ namespace OpenSerial.Tests
             }
         }
 
+        [Fact]
+        public void SearchOfALinkedHc05FailsAndClosesThePort()
+        {
+            using (var module = new StandIn("hc05 --role 1 --nearby " + Hc05Nearby))
+            using (var results = new ListBox())
+            {
+                new command(module.Port, 0, "1a,2b,3c4d5e").ConnectBluetooth();
+                var linked = new command(module.Port, 0);
+                StandIn.DismissingMessageBoxes(() => linked.Search(results));
+                Assert.Empty(results.Items);
+                Assert.Equal("HC-05", linked.Read_User_config()[0]);
+            }
+        }
+
         [Theory]
+        [InlineData(0, "hc05 --nearby " + Hc05Nearby, "1a,2b,3c4d5e", "AT+PAIR=1a,2b,3c4d5e", "OK")]
         [InlineData(0, "hc05 --nearby " + Hc05Nearby, "1a,2b,3c4d5e", "AT+LINK=1a,2b,3c4d5e", "OK")]
         [InlineData(1, "hm10 --nearby " + Hm10Nearby, "A4C138000001", "AT+CONA4C138000001", "OK+CONNA")]
         public void ConnectBluetoothLinksToTheRemoteDevice(int device, string arguments, string address, string sent, string answer)
