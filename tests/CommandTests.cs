@@ -90,15 +90,14 @@ namespace OpenSerial.Tests
         }
 
         [Theory]
-        [InlineData(0, "hc05 --nearby " + Hc05Nearby, "1a,2b,3c4d5e", "AT+PAIR=1a,2b,3c4d5e", "OK")]
-        [InlineData(0, "hc05 --nearby " + Hc05Nearby, "1a,2b,3c4d5e", "AT+LINK=1a,2b,3c4d5e", "OK")]
-        [InlineData(1, "hm10 --nearby " + Hm10Nearby, "A4C138000001", "AT+CONA4C138000001", "OK+CONNA")]
-        public void ConnectBluetoothLinksToTheRemoteDevice(int device, string arguments, string address, string sent, string answer)
+        [InlineData(0, "hc05 --nearby " + Hc05Nearby, "1a,2b,3c4d5e", new[] { "AT+PAIR=1a,2b,3c4d5e", "AT+LINK=1a,2b,3c4d5e" }, "OK")]
+        [InlineData(1, "hm10 --nearby " + Hm10Nearby, "A4C138000001", new[] { "AT+CONA4C138000001" }, "OK+CONNA")]
+        public void ConnectBluetoothLinksToTheRemoteDevice(int device, string arguments, string address, string[] sent, string answer)
         {
             using (var module = new StandIn(arguments))
             {
                 new command(module.Port, device, address).ConnectBluetooth();
-                Assert.True(module.Answered(sent, answer));
+                Assert.All(sent, command => Assert.True(module.Answered(command, answer)));
             }
         }
 
