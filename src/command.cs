@@ -253,9 +253,9 @@ namespace OpenSerial
         public void Search(ListBox SearchList)
         {
             string temp0;
-            string[] List;
+            string[] Lines;
             string[] AddrList;
-            List<string> AddrList1;
+            List<string> DistinctAddrList;
             switch (device)
             {
                 case 0:
@@ -291,22 +291,22 @@ namespace OpenSerial
                             {
                                 temp0 = temp0.Replace("OK", "");
                                 temp0 = temp0.Replace("+INQ:", "");
-                                List = temp0.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-                                AddrList = new string[List.Length];
-                                AddrList1 = new List<string>();
+                                Lines = temp0.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                                AddrList = new string[Lines.Length];
+                                DistinctAddrList = new List<string>();
 
                                 for (int i = 0; i < AddrList.Length; i++)
                                 {
-                                    AddrList[i] = List[i].Substring(0, List[i].IndexOf(","));
+                                    AddrList[i] = Lines[i].Substring(0, Lines[i].IndexOf(","));
                                 }
                                 foreach (string s in AddrList)
-                                    if (!AddrList1.Contains(s)) AddrList1.Add(s);
+                                    if (!DistinctAddrList.Contains(s)) DistinctAddrList.Add(s);
 
                                 //最后显示
-                                if (AddrList1.Count != 0)
+                                if (DistinctAddrList.Count != 0)
                                 {
                                     MessageBox.Show("搜索成功");
-                                    foreach (string s in AddrList1)
+                                    foreach (string s in DistinctAddrList)
                                         SearchList.Items.Add(s);
                                 }
                                 else
@@ -327,22 +327,22 @@ namespace OpenSerial
                                 {
                                     temp0 = temp0.Replace("OK", "");
                                     temp0 = temp0.Replace("+INQ:", "");
-                                    List = temp0.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-                                    AddrList = new string[List.Length];
-                                    AddrList1 = new List<string>();
+                                    Lines = temp0.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                                    AddrList = new string[Lines.Length];
+                                    DistinctAddrList = new List<string>();
 
                                     for (int i = 0; i < AddrList.Length; i++)
                                     {
-                                        AddrList[i] = List[i].Substring(0, List[i].IndexOf(","));
+                                        AddrList[i] = Lines[i].Substring(0, Lines[i].IndexOf(","));
                                     }
                                     foreach (string s in AddrList)
-                                        if (!AddrList1.Contains(s)) AddrList1.Add(s);
+                                        if (!DistinctAddrList.Contains(s)) DistinctAddrList.Add(s);
 
                                     //最后显示
-                                    if (AddrList1.Count != 0)
+                                    if (DistinctAddrList.Count != 0)
                                     {
                                         MessageBox.Show("搜索成功");
-                                        foreach (string s in AddrList1)
+                                        foreach (string s in DistinctAddrList)
                                             SearchList.Items.Add(s);
                                     }
                                     else
@@ -389,10 +389,10 @@ namespace OpenSerial
                         if (temp0.IndexOf("OK+DISCS") != -1)
                         {
                             temp0 = temp0.Replace("OK+DISCS", "");
-                            List = temp0.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                            Lines = temp0.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
 
                             //最后显示
-                            foreach (string s in List)
+                            foreach (string s in Lines)
                                 SearchList.Items.Add(s);
                         }
                     }
