@@ -252,7 +252,6 @@ namespace OpenSerial
 
         public void Search(ListBox SearchList)
         {
-            string temp0;
             string[] Lines;
             string[] AddrList;
             List<string> DistinctAddrList;
@@ -286,12 +285,11 @@ namespace OpenSerial
                             temp = serialport.ReadExisting();
                             serialport.Close();
 
-                            temp0 = temp;
-                            if (temp0.IndexOf("OK") != -1)
+                            if (temp.IndexOf("OK") != -1)
                             {
-                                temp0 = temp0.Replace("OK", "");
-                                temp0 = temp0.Replace("+INQ:", "");
-                                Lines = temp0.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                                temp = temp.Replace("OK", "");
+                                temp = temp.Replace("+INQ:", "");
+                                Lines = temp.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
                                 AddrList = new string[Lines.Length];
                                 DistinctAddrList = new List<string>();
 
@@ -322,12 +320,11 @@ namespace OpenSerial
                                 temp = serialport.ReadExisting();
                                 serialport.Close();
 
-                                temp0 = temp;
-                                if (temp0.IndexOf("OK") != -1)
+                                if (temp.IndexOf("OK") != -1)
                                 {
-                                    temp0 = temp0.Replace("OK", "");
-                                    temp0 = temp0.Replace("+INQ:", "");
-                                    Lines = temp0.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                                    temp = temp.Replace("OK", "");
+                                    temp = temp.Replace("+INQ:", "");
+                                    Lines = temp.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
                                     AddrList = new string[Lines.Length];
                                     DistinctAddrList = new List<string>();
 
@@ -384,12 +381,10 @@ namespace OpenSerial
                         temp = serialport.ReadExisting();
                         serialport.Close();
 
-                        temp0 = temp;
-
-                        if (temp0.IndexOf("OK+DISCS") != -1)
+                        if (temp.IndexOf("OK+DISCS") != -1)
                         {
-                            temp0 = temp0.Replace("OK+DISCS", "");
-                            Lines = temp0.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                            temp = temp.Replace("OK+DISCS", "");
+                            Lines = temp.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
 
                             //最后显示
                             foreach (string s in Lines)
@@ -459,10 +454,9 @@ namespace OpenSerial
             temp = serialport.ReadExisting();
             serialport.Close();
 
-            string temp0 = temp;
-            temp0 = temp0.Replace("+RNAME:", "");
-            temp0 = temp0.Replace("OK", "");
-            return temp0;
+            temp = temp.Replace("+RNAME:", "");
+            temp = temp.Replace("OK", "");
+            return temp;
         }
         public bool write_User_config()
         {
