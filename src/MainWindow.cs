@@ -31,7 +31,7 @@ namespace OpenSerial
             portBox.Items.AddRange(SerialPort.GetPortNames());
             moduleBox.Items.AddRange(new object[] { "HC-05", "HM-10" });
             moduleBox.SelectedIndex = 0;
-            baudBox.Items.AddRange(new object[] { "9600", "19200", "38400", "57600", "115200", "4800", "2400" });
+            baudBox.Items.AddRange(command.HM_baud);
             roleBox.Items.AddRange(new object[] { "从机模式", "主机模式" });
 
             var rows = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false };

@@ -40,7 +40,7 @@ namespace OpenSerial
         private string GetState;
         private string temp;
 
-        private string[] HM_baud = new string[] { "9600", "19200", "38400", "57600", "115200", "4800", "2400" };
+        internal static string[] HM_baud = new string[] { "9600", "19200", "38400", "57600", "115200", "4800", "2400" };
         private string[] HC_state = new string[] {"INITIALIZED","READY","PAIRABLE","PAIRED","INQUIRING","CONNECTING","CONNECTED","DISCONNECTED","NUKNOW"};
 
         System.IO.Ports.SerialPort serialport = new System.IO.Ports.SerialPort();
