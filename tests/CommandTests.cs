@@ -97,7 +97,7 @@ namespace OpenSerial.Tests
             using (var module = new StandIn(arguments))
             {
                 new command(module.Port, device, address).ConnectBluetooth();
-                Assert.All(sent, command => Assert.True(module.Answered(command, answer)));
+                Assert.All(sent, line => Assert.True(module.Answered(line, answer)));
             }
         }
 
