@@ -454,9 +454,10 @@ namespace OpenSerial
             temp = serialport.ReadExisting();
             serialport.Close();
 
-            temp = temp.Replace("+RNAME:", "");
-            temp = temp.Replace("OK", "");
-            return temp;
+            string temp0 = temp;
+            temp0 = temp0.Replace("+RNAME:", "");
+            temp0 = temp0.Replace("OK", "");
+            return temp0;
         }
         public bool write_User_config()
         {
